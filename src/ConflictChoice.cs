@@ -1,0 +1,9 @@
+namespace Twinpane.WinUI;
+
+public enum ConflictChoice
+{
+    KeepBoth,
+    Skip,
+    Replace,
+    Cancel,
+}

@@ -1,0 +1,12 @@
+namespace Twinpane.WinUI.Licensing;
+
+public enum LicenseState
+{
+    Development,
+    NotStarted,
+    TrialActive,
+    TrialExpired,
+    PaidActive,
+    VerificationNeeded,
+    Revoked,
+}

@@ -1,0 +1,8 @@
+namespace Twinpane.WinUI;
+
+public enum SortKey
+{
+    Name,
+    Size,
+    Modified,
+}

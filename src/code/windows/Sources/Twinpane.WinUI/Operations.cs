@@ -1,0 +1,1 @@
+namespace Twinpane.WinUI; using System.Collections.Generic; public sealed record OperationResult(string Summary,int Done,int Skipped,bool Cancelled); public sealed class OperationQueueItem { public string Source { get; init; } = ""; public string Target { get; init; } = ""; public bool Move { get; init; } }
