@@ -84,7 +84,7 @@ public sealed class LicenseService {
         var email = (identity ?? "").Trim();
         if (email.Length == 0) throw new LicenseException("Enter your email address to activate Twinpane.");
         var body = JsonSerializer.Serialize(new ActivationRequest { Identity = email, Trial = trial });
-        using var request = new HttpRequestMessage(HttpMethod.Post, "https://licensing.example/twinpane/activate") {
+        using var request = new HttpRequestMessage(HttpMethod.Post, LicenseConfig.Endpoint) {
             Content = new StringContent(body, Encoding.UTF8, "application/json"),
         };
         string raw;
