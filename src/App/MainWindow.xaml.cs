@@ -53,6 +53,8 @@ public sealed partial class MainWindow : Window
             new SidebarEntry("Program Files", "\uE8B7", Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles)),
             new SidebarEntry("Network", "\uE968", "\\\\")
         };
+        RefreshSidebar();
+        ApplyAppearance(_store.Current.Appearance);
 
         _active = LeftPane;
         LeftPane.Load(home);
@@ -396,6 +398,8 @@ public sealed partial class MainWindow : Window
         var result = await _runner.RunAsync(items, choice);
         CancelButton.Visibility = Visibility.Collapsed;
         if (_cut && !result.Cancelled) _clipboard.Clear();
+        _lastFailed.Clear();
+        _lastFailed.AddRange(result.Failed);
 
         var pasted = items;
         bool wasCut = _cut;
@@ -818,6 +822,12 @@ public sealed partial class MainWindow : Window
         if (await dialog.ShowAsync() != ContentDialogResult.Primary) return;
         string value = combo.SelectedItem as string ?? "system";
         _store.SetAppearance(value);
+        ApplyAppearance(value);
+        Flash("Appearance: " + value);
+    }
+
+    private void ApplyAppearance(string value)
+    {
         if (Content is FrameworkElement root)
         {
             root.RequestedTheme = value switch
@@ -827,7 +837,6 @@ public sealed partial class MainWindow : Window
                 _ => ElementTheme.Default
             };
         }
-        Flash("Appearance: " + value);
     }
 
     private async void OnSaveSync(object sender, RoutedEventArgs e)
@@ -1265,8 +1274,8 @@ public sealed partial class MainWindow : Window
     {
         try
         {
+            string folder = Operations.Unique(Path.Combine(_active.CurrentPath, "New Folder"));
             var message = FileOperations.NewFolder(_active.CurrentPath);
-            string folder = Path.Combine(_active.CurrentPath, "New Folder");
             _undo.Push(() =>
             {
                 try { if (Directory.Exists(folder)) Directory.Delete(folder); }

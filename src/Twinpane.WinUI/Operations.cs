@@ -10,11 +10,12 @@ public static class Operations
     {
         int done = 0;
         int skipped = 0;
+        var failed = new List<OperationQueueItem>();
         foreach (var item in items)
         {
             if (cancelled())
             {
-                return new OperationResult("Cancelled", done, skipped, true);
+                return new OperationResult("Cancelled", done, skipped, true) { Failed = failed };
             }
             try
             {
@@ -28,7 +29,7 @@ public static class Operations
                             skipped++;
                             continue;
                         case ConflictChoice.Cancel:
-                            return new OperationResult("Cancelled at a conflict", done, skipped, true);
+                            return new OperationResult("Cancelled at a conflict", done, skipped, true) { Failed = failed };
                         case ConflictChoice.Replace:
                             if (Directory.Exists(destination))
                             {
@@ -58,11 +59,12 @@ public static class Operations
             {
                 Log($"Operation failed for {item.Source}: {ex.Message}");
                 skipped++;
+                failed.Add(item);
             }
         }
         var action = items.Any(i => i.Move) ? "Moved" : "Copied";
         var skippedText = skipped > 0 ? $", {skipped} skipped" : "";
-        return new OperationResult($"{action} {done} item(s){skippedText}", done, skipped, false);
+        return new OperationResult($"{action} {done} item(s){skippedText}", done, skipped, false) { Failed = failed };
     }
 
     public static void CopyTo(string source, string destination)
