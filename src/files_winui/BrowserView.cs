@@ -50,6 +50,7 @@ public sealed class BrowserView : UserControl
         }
         catch (Exception ex)
         {
+            _entries.Clear();
             _error = ex.Message;
         }
         var kept = _selection.Select(entry => entry.FullPath).ToHashSet(StringComparer.OrdinalIgnoreCase);
@@ -77,7 +78,6 @@ public sealed class BrowserView : UserControl
                 columns.Children.Add(_list);
                 columns.Children.Add(_childColumn);
                 Content = columns;
-                ShowChildColumn();
                 break;
             default:
                 _list = NewList(new ListView(), _shown, ViewMode.List);
@@ -189,6 +189,11 @@ public sealed class BrowserView : UserControl
     private ListViewBase NewList(ListViewBase list, IEnumerable<Entry> entries, ViewMode mode)
     {
         list.SelectionMode = ListViewSelectionMode.Extended;
+        if (list is ListView)
+        {
+            list.ItemContainerStyle = new Style(typeof(ListViewItem));
+            list.ItemContainerStyle.Setters.Add(new Setter(Control.HorizontalContentAlignmentProperty, HorizontalAlignment.Stretch));
+        }
         list.CanDragItems = true;
         list.ItemsSource = entries.Select(entry => Item(entry, mode)).ToList();
         list.SelectionChanged += OnListSelectionChanged;
@@ -217,7 +222,7 @@ public sealed class BrowserView : UserControl
             },
         };
         var name = new TextBlock { Text = row.Name, TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center };
-        FrameworkElement item;
+        Panel item;
         if (mode == ViewMode.Tiles)
         {
             name.TextAlignment = TextAlignment.Center;
@@ -248,6 +253,7 @@ public sealed class BrowserView : UserControl
             item = grid;
         }
         item.Tag = entry;
+        item.Background = new SolidColorBrush(Microsoft.UI.Colors.Transparent);
         item.DoubleTapped += (_, _) =>
         {
             if (entry.IsFolder) Open(entry.FullPath);
