@@ -10,7 +10,11 @@ internal static class TestProfile
 {
     [ModuleInitializer]
     internal static void UseTemporaryProfile()
-        => Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("twinpane-profile-").FullName);
+    {
+        var profile = Directory.CreateTempSubdirectory("twinpane-profile-").FullName;
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", profile);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(profile, true);
+    }
 }
 
 /// <summary>A temporary folder, removed with everything in it.</summary>
