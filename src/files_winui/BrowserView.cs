@@ -167,7 +167,8 @@ public sealed class BrowserView : UserControl
     private void Arrange()
     {
         _shown = Arranged(_entries).ToList();
-        _selection.RemoveAll(entry => !_shown.Contains(entry));
+        var shown = _shown.ToHashSet();
+        _selection.RemoveAll(entry => !shown.Contains(entry));
         Render();
         SelectionChanged?.Invoke(Selected);
     }
@@ -284,7 +285,8 @@ public sealed class BrowserView : UserControl
         if (_list?.ItemsSource is not List<FrameworkElement> items) return;
         _updating = true;
         _list.SelectedItems.Clear();
-        foreach (var item in items.Where(item => _selection.Contains((Entry)item.Tag)))
+        var selected = _selection.ToHashSet();
+        foreach (var item in items.Where(item => selected.Contains((Entry)item.Tag)))
         {
             _list.SelectedItems.Add(item);
         }
