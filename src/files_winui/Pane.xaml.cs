@@ -48,6 +48,7 @@ public sealed partial class Pane : UserControl
         _active.Path = path;
         _active.View.Load(path);
         _active.Title = FolderName(path);
+        BuildBreadcrumb(path);
         PaintTabs();
     }
 
@@ -94,7 +95,7 @@ public sealed partial class Pane : UserControl
         var view = new BrowserView();
         var tab = new PaneTab { Path = path, Title = FolderName(path), View = view };
         view.SelectionChanged += entry => { if (ReferenceEquals(tab, _active)) SelectionChanged?.Invoke(entry); };
-        view.PathChanged += updated => { tab.Path = updated; tab.Title = FolderName(updated); PaintTabs(); };
+        view.PathChanged += updated => { tab.Path = updated; tab.Title = FolderName(updated); BuildBreadcrumb(updated); PaintTabs(); };
 
         var button = new Button
         {
@@ -145,6 +146,7 @@ public sealed partial class Pane : UserControl
             tab.Button.FontWeight = active ? FontWeights.SemiBold : FontWeights.Normal;
             tab.Button.BorderThickness = active ? new Thickness(0, 2, 0, 0) : new Thickness(0);
             tab.Button.BorderBrush = (Brush)Application.Current.Resources["OrangeBrush"];
+            ((TextBlock)((StackPanel)tab.Button.Content).Children[1]).Text = tab.Title;
         }
         var summary = _active?.View.Summary ?? "";
         if (!string.IsNullOrEmpty(summary)) CountText.Text = summary;
