@@ -31,6 +31,12 @@ public static class Operations
                         case ConflictChoice.Cancel:
                             return new OperationResult("Cancelled at a conflict", done, skipped, true) { Failed = failed };
                         case ConflictChoice.Replace:
+                            // An item pasted into its own folder would replace itself: it stays.
+                            if (string.Equals(Path.GetFullPath(destination), Path.GetFullPath(item.Source), StringComparison.OrdinalIgnoreCase))
+                            {
+                                skipped++;
+                                continue;
+                            }
                             if (Directory.Exists(destination))
                             {
                                 Directory.Delete(destination, true);
@@ -81,6 +87,13 @@ public static class Operations
     {
         if (Directory.Exists(source))
         {
+            // A folder can't be moved to another volume: it is copied, then removed.
+            if (!string.Equals(Path.GetPathRoot(source), Path.GetPathRoot(destination), StringComparison.OrdinalIgnoreCase))
+            {
+                CopyFolder(source, destination);
+                Directory.Delete(source, true);
+                return;
+            }
             Directory.Move(source, destination);
             return;
         }

@@ -61,6 +61,17 @@ public sealed class FileJobTests : IDisposable
     }
 
     [Fact]
+    public async Task PasteWithReplaceIntoTheItemsOwnFolderKeepsIt()
+    {
+        var item = new OperationQueueItem { Source = _left.File("a.txt", "kept"), Target = _left.Path };
+
+        var result = await new OperationRunner().RunAsync(new[] { item }, ConflictChoice.Replace);
+
+        Assert.Equal("kept", File.ReadAllText(item.Source));
+        Assert.Empty(result.Failed);
+    }
+
+    [Fact]
     public async Task PasteMovesAndHandsBackTheItemsThatFailed()
     {
         var moved = new OperationQueueItem { Source = _left.File("b.txt", "b"), Target = _right.Path, Move = true };
