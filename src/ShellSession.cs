@@ -20,7 +20,8 @@ public sealed class ShellSession : IDisposable
 
     public ShellSession(string folder)
     {
-        var info = new ProcessStartInfo("cmd.exe")
+        // The console is switched to UTF-8 (code page 65001) first, as its output is read.
+        var info = new ProcessStartInfo("cmd.exe", "/k chcp 65001 >nul")
         {
             WorkingDirectory = folder,
             RedirectStandardInput = true,
