@@ -164,6 +164,8 @@ public sealed partial class Pane : UserControl
         CrumbPanel.Children.Clear();
         if (string.IsNullOrEmpty(path)) return;
         var parts = path.Split(Path.DirectorySeparatorChar, StringSplitOptions.RemoveEmptyEntries);
+        // A network path's first crumb is its share, \\server\share.
+        if (path.StartsWith(@"\\") && parts.Length > 1) parts = [@"\\" + parts[0] + @"\" + parts[1], .. parts[2..]];
         var accumulated = "";
         for (var i = 0; i < parts.Length; i++)
         {
