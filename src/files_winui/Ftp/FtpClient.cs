@@ -62,7 +62,7 @@ public sealed class FtpClient(bool useTls) : IDisposable
         var target = "";
         await TransferAsync("RETR " + name, async data =>
         {
-            target = Operations.Unique(Path.Combine(folder, name));
+            target = Operations.Unique(Path.Combine(folder, Path.GetFileName(name)));
             await using var file = File.Create(target);
             await data.CopyToAsync(file).ConfigureAwait(false);
         }).ConfigureAwait(false);

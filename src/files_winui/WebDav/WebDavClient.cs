@@ -51,7 +51,7 @@ public sealed class WebDavClient
         if (!response.IsSuccessStatusCode)
             throw new IOException($"WebDAV said {(int)response.StatusCode} for {href}");
 
-        var name = LastSegment(new Uri(href));
+        var name = Path.GetFileName(LastSegment(new Uri(href)));
         var target = Operations.Unique(Path.Combine(folder, string.IsNullOrEmpty(name) ? "download" : name));
         await using var file = File.Create(target);
         await response.Content.CopyToAsync(file).ConfigureAwait(false);
