@@ -456,7 +456,7 @@ public sealed partial class MainWindow : Window
             return;
         }
         string existing = string.Join(", ", _store.TagsFor(selection[0].FullPath));
-        var value = await Ask("Set tag", "Tags, comma separated", existing);
+        var value = await Ask("Set tag", "Tags, comma separated", existing, allowBlank: true);
         if (value == null) return;
         var tags = value.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         foreach (var entry in selection) _store.SetTags(entry.FullPath, tags);
@@ -1041,7 +1041,7 @@ public sealed partial class MainWindow : Window
         dialog.ShowAsync();
     }
 
-    private async System.Threading.Tasks.Task<string?> Ask(string title, string label, string initial)
+    private async System.Threading.Tasks.Task<string?> Ask(string title, string label, string initial, bool allowBlank = false)
     {
         var box = new TextBox { Text = initial, Header = label };
         var dialog = new ContentDialog
@@ -1055,7 +1055,7 @@ public sealed partial class MainWindow : Window
         dialog.XamlRoot = Content.XamlRoot;
         if (await dialog.ShowAsync() != ContentDialogResult.Primary) return null;
         var value = box.Text.Trim();
-        return value.Length == 0 ? null : value;
+        return value.Length == 0 && !allowBlank ? null : value;
     }
 
     // Ask once how to deal with names that exist on both sides, rather than
