@@ -2,7 +2,7 @@ namespace Twinpane.WinUI; using System; using System.Collections.Generic; using 
  readonly string _path; Data _data=new();
  public FeatureStore(){ var folder=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"Twinpane"); Directory.CreateDirectory(folder); _path=Path.Combine(folder,"features.json"); Load(); }
  public Data Current => _data;
- public void Load(){ try{ if(File.Exists(_path)) _data=JsonSerializer.Deserialize<Data>(File.ReadAllText(_path))??new Data(); }catch(Exception){ _data=new Data(); } }
+ public void Load(){ try{ if(File.Exists(_path)) _data=JsonSerializer.Deserialize<Data>(File.ReadAllText(_path))??new Data(); }catch(Exception ex){ App.Log("Could not read settings, kept as "+_path+".bad: "+ex.Message); try{ File.Move(_path,_path+".bad",true); }catch(Exception){} _data=new Data(); } }
  public void Save(){ try{ var temp=_path+".tmp"; File.WriteAllText(temp,JsonSerializer.Serialize(_data,new JsonSerializerOptions{WriteIndented=true})); File.Move(temp,_path,true); }catch(Exception ex){ App.Log("Could not save settings: "+ex.Message); } }
  public void AddFavourite(string path){ if(string.IsNullOrWhiteSpace(path))return; if(!_data.Favourites.Contains(path,StringComparer.OrdinalIgnoreCase)){_data.Favourites.Add(path); Save();} }
  public void RemoveFavourite(string path){ _data.Favourites.RemoveAll(item=>string.Equals(item,path,StringComparison.OrdinalIgnoreCase)); Save(); }
