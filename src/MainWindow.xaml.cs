@@ -866,7 +866,7 @@ public sealed partial class MainWindow : Window
             using var process = System.Diagnostics.Process.Start(startInfo);
             string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
             process.WaitForExit();
-            return (process.ExitCode, output.Trim());
+            return (process.ExitCode, Output: output.Trim());
         });
         if (result.ExitCode == 0)
         {
@@ -876,7 +876,7 @@ public sealed partial class MainWindow : Window
         }
         else
         {
-            Flash("Could not connect: " + result.Item2);
+            Flash("Could not connect: " + result.Output);
         }
     }
 
@@ -986,9 +986,9 @@ public sealed partial class MainWindow : Window
         dialog.XamlRoot = Content.XamlRoot;
         if (await dialog.ShowAsync() != ContentDialogResult.Primary) return;
         string name = combo.SelectedItem as string ?? "";
-        if (_store.Current.Workspaces.TryGetValue(name, out var pair) && Directory.Exists(pair))
+        if (_store.Current.Workspaces.TryGetValue(name, out var path) && Directory.Exists(path))
         {
-            _active.Load(pair);
+            _active.Load(path);
             Flash("Workspace " + name + " loaded");
         }
     }

@@ -75,9 +75,9 @@ public static class ShellIcons
             "Twinpane", "icons");
         Directory.CreateDirectory(folder);
 
-        var stem = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(
+        var name = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(
             System.Text.Encoding.UTF8.GetBytes(path))).Substring(0, 24) + ".png";
-        var target = Path.Combine(folder, stem);
+        var target = Path.Combine(folder, name);
 
         if (!File.Exists(target))
         {
