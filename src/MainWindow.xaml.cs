@@ -90,7 +90,7 @@ public sealed partial class MainWindow : Window
     {
         void Key(VirtualKeyModifiers modifiers, VirtualKey key, Action action)
         {
-            var accelerator = new Microsoft.UI.Xaml.Input.KeyboardAccelerator
+            var accelerator = new KeyboardAccelerator
             {
                 Key = key,
                 Modifiers = modifiers
@@ -155,7 +155,7 @@ public sealed partial class MainWindow : Window
             return;
         }
         // Ignore a second click on the same item.
-        if (!System.Linq.Enumerable.Any(_stack, item => item.FullPath == entry.FullPath))
+        if (!_stack.Any(item => item.FullPath == entry.FullPath))
             _stack.Add(entry);
         RefreshStack();
         Flash($"Stack: {_stack.Count} item(s)");
@@ -175,7 +175,7 @@ public sealed partial class MainWindow : Window
             return;
         }
         int moved = 0;
-        foreach (var entry in System.Linq.Enumerable.ToList(_stack))
+        foreach (var entry in _stack.ToList())
         {
             try
             {
@@ -246,14 +246,13 @@ public sealed partial class MainWindow : Window
     }
 
     // Pin the current folder to the sidebar and remember it.
-    private async void OnAddFavourite(object sender, RoutedEventArgs e)
+    private void OnAddFavourite(object sender, RoutedEventArgs e)
     {
         string path = _active.CurrentPath;
         if (string.IsNullOrEmpty(path)) return;
         _store.AddFavourite(path);
         RefreshSidebar();
         Flash("Added " + path + " to Favourites");
-        await System.Threading.Tasks.Task.CompletedTask;
     }
 
 
@@ -280,10 +279,10 @@ public sealed partial class MainWindow : Window
         var pattern = await Ask("Batch rename", "Pattern", "{name}-{n}");
         if (pattern == null) return;
         int renamed = Operations.BatchRename(
-            System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(selection, entry => entry.FullPath)),
+            selection.Select(entry => entry.FullPath).ToList(),
             pattern,
             "1");
-        _undo.Push(() => { return; });
+        _undo.Push(() => { });
         _active.Reload();
         Flash($"Renamed {renamed} item(s)");
     }
@@ -360,7 +359,7 @@ public sealed partial class MainWindow : Window
             return;
         }
         _clipboard.Clear();
-        _clipboard.AddRange(System.Linq.Enumerable.Select(selection, entry => entry.FullPath));
+        _clipboard.AddRange(selection.Select(entry => entry.FullPath));
         _cut = cut;
         Flash($"{(_cut ? "Cut" : "Copied")} {_clipboard.Count} item(s)");
     }
@@ -386,14 +385,14 @@ public sealed partial class MainWindow : Window
             Flash("Paste cancelled");
             return;
         }
-        var items = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(
-            _clipboard,
-            path => new OperationQueueItem { Source = path, Target = target, Move = _cut }));
+        var items = _clipboard
+            .Select(path => new OperationQueueItem { Source = path, Target = target, Move = _cut })
+            .ToList();
         // Names already present before the run are not this paste's to undo.
-        var existing = new HashSet<string>(System.Linq.Enumerable.Where(
-            System.Linq.Enumerable.Select(items, item => Path.Combine(
-                item.Target, Path.GetFileName(item.Source.TrimEnd(Path.DirectorySeparatorChar)))),
-            path => File.Exists(path) || Directory.Exists(path)), StringComparer.OrdinalIgnoreCase);
+        var existing = new HashSet<string>(items
+            .Select(item => Path.Combine(
+                item.Target, Path.GetFileName(item.Source.TrimEnd(Path.DirectorySeparatorChar))))
+            .Where(path => File.Exists(path) || Directory.Exists(path)), StringComparer.OrdinalIgnoreCase);
         CancelButton.Visibility = Visibility.Visible;
         var result = await _runner.RunAsync(items, choice);
         CancelButton.Visibility = Visibility.Collapsed;
@@ -401,11 +400,10 @@ public sealed partial class MainWindow : Window
         _lastFailed.Clear();
         _lastFailed.AddRange(result.Failed);
 
-        var pasted = items;
         bool wasCut = _cut;
         _undo.Push(() =>
         {
-            foreach (var item in pasted)
+            foreach (var item in items)
             {
                 try
                 {
@@ -466,10 +464,11 @@ public sealed partial class MainWindow : Window
 
     private async void OnSelectByTag(object sender, RoutedEventArgs e)
     {
-        var known = System.Linq.Enumerable.ToList(System.Linq.Enumerable.OrderBy(
-            System.Linq.Enumerable.Distinct(
-                System.Linq.Enumerable.SelectMany(_store.Current.Tags.Values, list => list)),
-            tag => tag));
+        var known = _store.Current.Tags.Values
+            .SelectMany(list => list)
+            .Distinct()
+            .OrderBy(tag => tag)
+            .ToList();
         if (known.Count == 0)
         {
             Flash("No tags yet");
@@ -507,7 +506,7 @@ public sealed partial class MainWindow : Window
     {
         string text = _operations.Count == 0
             ? "Nothing has run yet."
-            : string.Join("\n", System.Linq.Enumerable.Take(_operations, 50));
+            : string.Join("\n", _operations.Take(50));
         var dialog = new ContentDialog
         {
             Title = "Operations",
@@ -525,7 +524,7 @@ public sealed partial class MainWindow : Window
     // Run a saved sync configuration.
     private async void OnRunSavedSync(object sender, RoutedEventArgs e)
     {
-        var names = System.Linq.Enumerable.ToList(_store.Current.SyncPairs.Keys);
+        var names = _store.Current.SyncPairs.Keys.ToList();
         if (names.Count == 0) { Flash("No saved sync configurations"); return; }
         var combo = new ComboBox { ItemsSource = names, SelectedIndex = 0, HorizontalAlignment = HorizontalAlignment.Stretch };
         var dialog = new ContentDialog
@@ -545,7 +544,7 @@ public sealed partial class MainWindow : Window
             Flash("A folder in that configuration is gone");
             return;
         }
-        int copied = await System.Threading.Tasks.Task.Run(() => Operations.Sync(pair[0], pair[1]));
+        int copied = await Task.Run(() => Operations.Sync(pair[0], pair[1]));
         Record($"{name}: synced {copied} file(s)");
         Flash($"Synced {copied} file(s) from {name}");
     }
@@ -564,7 +563,7 @@ public sealed partial class MainWindow : Window
         try
         {
             Flash("Listing " + url);
-            entries = await new WebDavClient(user ?? "", password ?? "").ListAsync(url);
+            entries = await new WebDavClient(user ?? "", password).ListAsync(url);
         }
         catch (Exception ex)
         {
@@ -575,9 +574,8 @@ public sealed partial class MainWindow : Window
         // Show the first level and let a selected file be fetched.
         var list = new ListView
         {
-            ItemsSource = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(
-                entries, entry => (entry.IsFolder ? "[folder] " : "") + entry.Name + "  "
-                    + (entry.IsFolder ? "" : entry.Size + " B"))),
+            ItemsSource = entries.Select(entry => (entry.IsFolder ? "[folder] " : "") + entry.Name + "  "
+                + (entry.IsFolder ? "" : entry.Size + " B")).ToList(),
             SelectedIndex = 0,
             Height = 280
         };
@@ -599,7 +597,7 @@ public sealed partial class MainWindow : Window
         }
         try
         {
-            var file = await new WebDavClient(user ?? "", password ?? "")
+            var file = await new WebDavClient(user ?? "", password)
                 .DownloadAsync(chosen.Href, _active.CurrentPath);
             _active.Reload();
             Flash("Downloaded " + Path.GetFileName(file));
@@ -617,9 +615,9 @@ public sealed partial class MainWindow : Window
         if (key == null) return;
         var secret = await Ask("S3", "Secret access key", _store.Current.S3SecretKey);
         if (secret == null) return;
-        _store.SaveS3(bucket, region, key ?? "", secret);
+        _store.SaveS3(bucket, region, key, secret);
 
-        var client = new S3Client(new S3Credentials(key ?? "", secret, region, bucket));
+        var client = new S3Client(new S3Credentials(key, secret, region, bucket));
         List<S3Entry> entries;
         try
         {
@@ -634,8 +632,7 @@ public sealed partial class MainWindow : Window
         if (entries.Count == 0) { Flash("S3: the bucket is empty"); return; }
         var list = new ListView
         {
-            ItemsSource = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(
-                entries, entry => $"{entry.Key}  {entry.Size} B")),
+            ItemsSource = entries.Select(entry => $"{entry.Key}  {entry.Size} B").ToList(),
             SelectedIndex = 0,
             Height = 280
         };
@@ -729,9 +726,8 @@ public sealed partial class MainWindow : Window
         if (entries.Count == 0) { Flash("FTP: the folder is empty"); return; }
         var list = new ListView
         {
-            ItemsSource = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(
-                entries, entry => (entry.IsFolder ? "[folder] " : "") + entry.Name + "  "
-                    + (entry.IsFolder ? "" : entry.Size + " B"))),
+            ItemsSource = entries.Select(entry => (entry.IsFolder ? "[folder] " : "") + entry.Name + "  "
+                + (entry.IsFolder ? "" : entry.Size + " B")).ToList(),
             SelectedIndex = 0,
             Height = 280
         };
@@ -852,7 +848,7 @@ public sealed partial class MainWindow : Window
         var path = await Ask("Connect to server", "Path", @"\\server\share");
         if (path == null) return;
         // Windows holds the credentials and remembers the mapping.
-        var result = await System.Threading.Tasks.Task.Run(() =>
+        var result = await Task.Run(() =>
         {
             var startInfo = new System.Diagnostics.ProcessStartInfo("net.exe")
             {
@@ -889,7 +885,7 @@ public sealed partial class MainWindow : Window
             Flash("Compare files: select one file in each pane");
             return;
         }
-        string report = Twinpane.WinUI.FileCompare.Report(left.FullPath, right.FullPath);
+        string report = FileCompare.Report(left.FullPath, right.FullPath);
         var dialog = new ContentDialog
         {
             Title = "Compare files",
@@ -950,7 +946,7 @@ public sealed partial class MainWindow : Window
     private async void OnRetry(object sender, RoutedEventArgs e)
     {
         if (_lastFailed.Count == 0) { Flash("Nothing to retry"); return; }
-        var items = System.Linq.Enumerable.ToList(_lastFailed);
+        var items = _lastFailed.ToList();
         var result = await _runner.RunAsync(items, ConflictChoice.KeepBoth);
         if (!result.Cancelled) _lastFailed.Clear();
         _active.Reload();
@@ -968,7 +964,7 @@ public sealed partial class MainWindow : Window
 
     private async void OnLoadWorkspace(object sender, RoutedEventArgs e)
     {
-        var names = System.Linq.Enumerable.ToList(_store.Current.Workspaces.Keys);
+        var names = _store.Current.Workspaces.Keys.ToList();
         if (names.Count == 0)
         {
             Flash("No saved workspaces");
@@ -1021,7 +1017,7 @@ public sealed partial class MainWindow : Window
         var differences = Operations.Compare(left, right);
         string text = differences.Count == 0
             ? "The two panes match by name, size and date."
-            : string.Join("\n", System.Linq.Enumerable.Take(differences, 200));
+            : string.Join("\n", differences.Take(200));
         var dialog = new ContentDialog
         {
             Title = "Compare panes",
@@ -1041,7 +1037,7 @@ public sealed partial class MainWindow : Window
         dialog.ShowAsync();
     }
 
-    private async System.Threading.Tasks.Task<string?> Ask(string title, string label, string initial, bool allowBlank = false)
+    private async Task<string?> Ask(string title, string label, string initial, bool allowBlank = false)
     {
         var box = new TextBox { Text = initial, Header = label };
         var dialog = new ContentDialog
@@ -1060,7 +1056,7 @@ public sealed partial class MainWindow : Window
 
     // Ask once how to deal with names that exist on both sides, rather than
     // throwing on the first clash or overwriting silently.
-    private async System.Threading.Tasks.Task<ConflictChoice> AskConflict()
+    private async Task<ConflictChoice> AskConflict()
     {
         var combo = new ComboBox
         {
@@ -1123,7 +1119,7 @@ public sealed partial class MainWindow : Window
         dialog.XamlRoot = Content.XamlRoot;
         if (await dialog.ShowAsync() != ContentDialogResult.Primary) return;
         bool readOnly = choice.SelectedIndex == 1;
-        var message = await System.Threading.Tasks.Task.Run(() =>
+        var message = await Task.Run(() =>
             Operations.SetAcl(selected.FullPath, readOnly));
         Flash(message);
         _active.Reload();
@@ -1152,7 +1148,7 @@ public sealed partial class MainWindow : Window
         var list = Favorites.ItemsSource as List<SidebarEntry> ?? new List<SidebarEntry>();
         foreach (var path in _store.Current.Favourites)
         {
-            if (!System.Linq.Enumerable.Any(list, item => item.Path == path))
+            if (!list.Any(item => item.Path == path))
             {
                 list.Add(new SidebarEntry(Path.GetFileName(path.TrimEnd(Path.DirectorySeparatorChar)), "\uE734", path));
             }
@@ -1197,7 +1193,7 @@ public sealed partial class MainWindow : Window
 
     private async void OnLicence(object sender, RoutedEventArgs e)
     {
-        var dialog = new Twinpane.WinUI.Licensing.LicenseDialog(_licence, _licence.Status());
+        var dialog = new LicenseDialog(_licence, _licence.Status());
         dialog.XamlRoot = Content.XamlRoot;
         await dialog.ShowAsync();
         RefreshLicence();
