@@ -282,8 +282,7 @@ public static class Operations
             }
             // The plain attribute follows the ACL: cleared when the deny entry goes away,
             // set when it is added.
-            if (!readOnly) TryAttribute(path, false);
-            if (readOnly) TryAttribute(path, true);
+            TryAttribute(path, readOnly);
             return readOnly ? "Write access removed for you" : "Write access restored";
         }
         catch (Exception ex)
